@@ -1,0 +1,53 @@
+namespace LabelArm
+{
+    /// <summary>
+    /// The explicit values 4 and 5 are kept whenever these names are converted to or from numbers.
+    /// </summary>
+    public enum ProductTypes { Commisia = 4, Vozvrat = 5 };
+    
+    public enum OptionsMode { Organization, Reader }
+
+    public enum AppStatus { Default, Marking, Reading }
+
+    public enum LoadGTINMode { Local, GS1Server, File }
+
+    public interface ISettings
+    {
+        void Load();
+    }
+
+    /// <summary>
+    /// The Description texts are the status labels shown to users; the declaration order gives the
+    /// numeric values.
+    /// </summary>
+    public enum TagStatus
+    {
+        [System.ComponentModel.Description("Новая")]
+        New,
+        [System.ComponentModel.Description("Обработка")]
+        OnProcess,
+        [System.ComponentModel.Description("Ошибка индивидуализации")]
+        TryMark,
+        [System.ComponentModel.Description("Индивидуализированная")]
+        Mark,
+        [System.ComponentModel.Description("Отправленная")]
+        Sent
+    }
+
+    public enum AsyncStatus
+    {
+        NoError = 0,
+
+        ServerFailed,
+
+        ReaderFailed,
+        ReaderNoLicensed,
+
+        /// <summary>
+        /// Other keeps the value 9999 apart from the sequential codes.
+        /// </summary>
+        Other = 9999
+    }
+    
+    public enum AlarmStatus { Information, Error }
+}
