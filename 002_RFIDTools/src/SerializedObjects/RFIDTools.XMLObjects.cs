@@ -956,7 +956,7 @@ namespace RFIDTools.SerializedObjects
         /// </summary>
         public static string CheckUnit(XMLTools.Номенклатура product, XMLTools.ОбъектУчета tagInfo, string invNum, ref XMLCommandContainer dstArray, out string oprStatus)
         {
-            MELMERO.TagConverter.UniTag tagUniValue = null;
+            ERFID.TagConverter.UniTag tagUniValue = null;
             //
             //Инициализация переменных
             //
@@ -1011,7 +1011,7 @@ namespace RFIDTools.SerializedObjects
                                 // The SGTIN is converted to hex so that it matches tags read in
                                 // hex form. If the conversion fails, the raw SGTIN text is stored
                                 // instead, so the unit is still identified.
-                                tagUniValue = new MELMERO.TagConverter.UniTag(tagInfo.Метка.SGTIN);
+                                tagUniValue = new ERFID.TagConverter.UniTag(tagInfo.Метка.SGTIN);
                                 tmpCatalog.RFID = tagUniValue.getHEX();
                             }
                             catch

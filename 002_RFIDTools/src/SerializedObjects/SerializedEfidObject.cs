@@ -8,6 +8,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using RFIDTools.DBObjects;
+using RFIDTools.XMLTools;
 
 /// <summary>
 /// Исходя из особенностей сериализации в .Net

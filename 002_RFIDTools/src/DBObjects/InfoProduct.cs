@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace RFIDTools.DBObjects
+{
+    /// <summary>
+    /// Номенклатура
+    /// </summary>
+    public class InfoProduct : InfoRFID
+    {
+        public static new Dictionary<RefDBFieldType, string> RefDBFieldLink
+        {
+            get
+            {
+                return new Dictionary<RefDBFieldType, string>
+                {
+                    { RefDBFieldType.ModMethod, "dbo.SET_PRODUCT" },
+                    { RefDBFieldType.ViewDBObject, "dbo.VO_PRODUCT" },
+                    { RefDBFieldType.DBObjectID, "GUID" },
+                    { RefDBFieldType.ObjectID, "GUID" }
+                };
+            }
+        }
+
+        public static new Dictionary<string, string> ObjDBFieldLink
+        {
+            get
+            {
+                return new Dictionary<string, string>
+                {
+                    { "GUID", "GUID" },
+                    { "NAME", "NAME" },
+                    { "GTIN", "GTIN" },
+                    { "PARENT_GUID", "PARENT_GUID" },
+                    { "ARTICLE", "ARTICLE" }
+                };
+            }
+        }
+
+        public static new Dictionary<string, string> ObjDBParamLink
+        {
+            get
+            {
+                return new Dictionary<string, string>
+                {
+                    { "GUID", "@GUID" },
+                    { "NAME", "@NAME" },
+                    { "GTIN", "@GTIN" },
+                    { "PARENT_GUID", "@PARENT_GUID" },
+                    { "ARTICLE", "@ARTICLE" }
+                };
+            }
+        }
+
+        public static new Dictionary<string, ObjDBType> ObjFldType
+        {
+            get
+            {
+                return new Dictionary<string, ObjDBType>
+                {
+                    { "GUID", new ObjDBType(SqlDbType.VarChar, 256) },
+                    { "NAME", new ObjDBType(SqlDbType.VarChar, 256) },
+                    { "GTIN", new ObjDBType(SqlDbType.VarChar, 256) },
+                    { "PARENT_GUID", new ObjDBType(SqlDbType.VarChar, 256) },
+                    { "ARTICLE", new ObjDBType(SqlDbType.VarChar, 256) }
+                };
+            }
+        }
+
+        public InfoProduct() : base() { }
+        public InfoProduct(string GUID) : base(GUID) { }
+        public InfoProduct(Dictionary<string, object> FieldsData) : base(FieldsData) { }
+
+        protected override bool CheckSavedInfo()
+        {
+            return true;
+        }
+
+        public string NAME
+        {
+            get { return GetStringField("NAME"); }
+            set { SetFieldValue("NAME", value, "NAME"); }
+        }
+
+        public string GTIN
+        {
+            get { return GetStringField("GTIN"); }
+            set { SetFieldValue("GTIN", value, "GTIN"); }
+        }
+
+        public string PARENT_GUID
+        {
+            get { return GetStringField("PARENT_GUID"); }
+            set { SetFieldValue("PARENT_GUID", value, "PARENT_GUID"); }
+        }
+
+        public string ARTICLE
+        {
+            get { return GetStringField("ARTICLE"); }
+            set { SetFieldValue("ARTICLE", value, "ARTICLE"); }
+        }
+    }
+}
