@@ -7,6 +7,10 @@ namespace LabelArm
     
     public enum OptionsMode { Organization, Reader }
 
+    /// <summary>
+    /// The operating modes. In History.GetNewTag, Marking keeps saved time and status only
+    /// for Sent tags, and any other mode keeps them for every known tag.
+    /// </summary>
     public enum AppStatus { Default, Marking, Reading }
 
     public enum LoadGTINMode { Local, GS1Server, File }
@@ -49,5 +53,5 @@ namespace LabelArm
         Other = 9999
     }
     
-    public enum AlarmStatus { Information, Error }
+    public enum AlarmStatus { Information, Warning, Error }
 }

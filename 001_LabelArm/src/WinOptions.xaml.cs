@@ -1,11 +1,9 @@
 namespace LabelArm
 {
     using LabelArm.License;
-    using LabelArm.Logic;
     using LabelArm.RFID;
     using DocumentFormat.OpenXml.Packaging;
     using DocumentFormat.OpenXml.Spreadsheet;
-    using Microsoft.Runtime.CompilerServices;
     using NalogTools.org.gs1ru.gs46;
     using System;
     using System.Collections.Concurrent;

@@ -1,9 +1,8 @@
 using System;
 using System.Windows;
-using MELMERO.nalog.unify_report_new;
 using MELMERO.nalog.kiz;
 using System.Windows.Threading;
-using MELMERO.CommunicationClient.Interfaces;
+using ERFID.CommunicationClient.Interfaces;
 using System.ServiceProcess;
 using LabelArm.XML;
 namespace LabelArm

@@ -1,13 +1,12 @@
 using System;
-using MELMERO.CommunicationClient;
-using MELMERO.CommunicationClient.Interfaces;
-using MELMERO.TagConverter;
+using ERFID.CommunicationClient;
+using ERFID.CommunicationClient.Interfaces;
+using ERFID.TagConverter;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using LabelArm.License;
 using System.Windows;
 using LabelArm;
-using LabelArm.EGAIS;
 
 namespace LabelArm.RFID
 {
@@ -83,13 +82,13 @@ namespace LabelArm.RFID
                 string item = curAssort.Substring(lic.Length);
                 string indicator = curAssort.Substring(0, 1);
                 // A code shorter than 14 characters gets indicator "0" and keeps the whole prefix;
-                // a 14-character code drops the prefix's first character. For a 14-character code
-                // with a 7-character prefix, the partition length is 14 - 1 - 6 = 7.
+                // a 14-character code drops the prefix's first character. The SGTIN-96 partition
+                // is 12 less the company prefix length: 5 for a 7-digit prefix.
                 if (curAssort.Length < 14) indicator = "0";
                 else lic = lic.Substring(1);
 
                 item = indicator + item.Substring(0, item.Length - 1);
-                UniTag built = UniTag.EPCConstructor.SGTIN96(config.Filter, (curAssort.Length - 1 - lic.Length).ToString(), lic, item, serial);
+                UniTag built = UniTag.EPCConstructor.SGTIN96(config.Filter, (12 - lic.Length).ToString(), lic, item, serial);
 
                 // lockCmd serialises write and read commands on the shared client.
                 lock (lockCmd)

@@ -21,7 +21,7 @@ namespace LabelArm.Sender
         {
             try
             {
-                object res = Common.LoadFromFile(path, typeof(IndividualizationKiz));
+                object res = XML.Common.LoadFromFile(path, typeof(IndividualizationKiz));
                 if (res == null) return null;
 
                 IndividualizationKiz old = (IndividualizationKiz)res;

@@ -1,6 +1,4 @@
-using MELMERO.Lists;
 using MELMERO.nalog.kiz;
-using MELMERO.nalog.unify_report_new;
 using LabelArm.KIZ;
 using LabelArm.XML;
 using System;

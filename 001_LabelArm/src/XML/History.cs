@@ -36,7 +36,7 @@ namespace LabelArm.XML
         /// Builds the card for a freshly read tag, carrying saved values from history under the
         /// same TID.
         /// </summary>
-        internal static MessageTagData GetNewTag(MELMERO.CommunicationClient.Interfaces.RFIDMessageTagData tag, AppStatus appStatus, string tid)
+        internal static MessageTagData GetNewTag(ERFID.CommunicationClient.Interfaces.RFIDMessageTagData tag, AppStatus appStatus, string tid)
         {
             MessageTagData tagData = new MessageTagData(tag) { Time = DateTime.Now, Status = TagStatus.New, TID = tid };
 
