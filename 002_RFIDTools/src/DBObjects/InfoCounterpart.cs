@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 namespace RFIDTools.DBObjects
 {
@@ -36,17 +37,12 @@ namespace RFIDTools.DBObjects
             }
         }
 
+        /// <summary>
+        /// Each column is passed to the modification procedure as the parameter of its own name
+        /// </summary>
         public static new Dictionary<string, string> ObjDBParamLink
         {
-            get
-            {
-                return new Dictionary<string, string>
-                {
-                    { "GUID", "@GUID" },
-                    { "NAME", "@NAME" },
-                    { "CLOCKNUM", "@CLOCKNUM" }
-                };
-            }
+            get { return ObjDBFieldLink.Values.ToDictionary(column => column, column => "@" + column); }
         }
 
         public static new Dictionary<string, ObjDBType> ObjFldType

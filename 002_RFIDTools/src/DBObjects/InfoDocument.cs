@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 namespace RFIDTools.DBObjects
 {
@@ -43,24 +44,12 @@ namespace RFIDTools.DBObjects
             }
         }
 
+        /// <summary>
+        /// Each column is passed to the modification procedure as the parameter of its own name
+        /// </summary>
         public static new Dictionary<string, string> ObjDBParamLink
         {
-            get
-            {
-                return new Dictionary<string, string>
-                {
-                    { "GUID", "@GUID" },
-                    { "NUMBER", "@NUMBER" },
-                    { "DATE", "@DATE" },
-                    { "STATUS", "@STATUS" },
-                    { "DOCUMENT_TYPE_GUID", "@DOCUMENT_TYPE_GUID" },
-                    { "DOCUMENT_PURPOSE", "@DOCUMENT_PURPOSE" },
-                    { "DOCUMENT_CLASS", "@DOCUMENT_CLASS" },
-                    { "LOCATION_FROM_GUID", "@LOCATION_FROM_GUID" },
-                    { "LOCATION_TO_GUID", "@LOCATION_TO_GUID" },
-                    { "LOCATION_LOAD_GUID", "@LOCATION_LOAD_GUID" }
-                };
-            }
+            get { return ObjDBFieldLink.Values.ToDictionary(column => column, column => "@" + column); }
         }
 
         public static new Dictionary<string, ObjDBType> ObjFldType

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 namespace RFIDTools.DBObjects
 {
@@ -41,22 +42,12 @@ namespace RFIDTools.DBObjects
             }
         }
 
+        /// <summary>
+        /// Each column is passed to the modification procedure as the parameter of its own name
+        /// </summary>
         public static new Dictionary<string, string> ObjDBParamLink
         {
-            get
-            {
-                return new Dictionary<string, string>
-                {
-                    { "GUID", "@GUID" },
-                    { "DOCUMENT_GUID", "@DOCUMENT_GUID" },
-                    { "UNIT_GUID", "@UNIT_GUID" },
-                    { "PRODUCT_GUID", "@PRODUCT_GUID" },
-                    { "PRODUCT_DESC_GUID", "@PRODUCT_DESC_GUID" },
-                    { "LOCATION_GUID", "@LOCATION_GUID" },
-                    { "NEW_LOCATION_GUID", "@NEW_LOCATION_GUID" },
-                    { "LINE_STATUS", "@LINE_STATUS" }
-                };
-            }
+            get { return ObjDBFieldLink.Values.ToDictionary(column => column, column => "@" + column); }
         }
 
         public static new Dictionary<string, ObjDBType> ObjFldType

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 namespace RFIDTools.DBObjects
 {
@@ -47,28 +48,12 @@ namespace RFIDTools.DBObjects
             }
         }
 
+        /// <summary>
+        /// Each column is passed to the modification procedure as the parameter of its own name
+        /// </summary>
         public static new Dictionary<string, string> ObjDBParamLink
         {
-            get
-            {
-                return new Dictionary<string, string>
-                {
-                    { "GUID", "@GUID" },
-                    { "RFID", "@RFID" },
-                    { "BARCODE", "@BARCODE" },
-                    { "INVNUM", "@INVNUM" },
-                    { "SERIAL", "@SERIAL" },
-                    { "PRODUCT", "@PRODUCT" },
-                    { "DESCRIPTION", "@DESCRIPTION" },
-                    { "STATUS", "@STATUS" },
-                    { "CUSTOM_STATUS", "@CUSTOM_STATUS" },
-                    { "LOCATION_GUID", "@LOCATION_GUID" },
-                    { "NEW_LOCATION_GUID", "@NEW_LOCATION_GUID" },
-                    { "PERSON_GUID", "@PERSON_GUID" },
-                    { "OWNER_GUID", "@OWNER_GUID" },
-                    { "USR_FIELD02", "@USR_FIELD02" }
-                };
-            }
+            get { return ObjDBFieldLink.Values.ToDictionary(column => column, column => "@" + column); }
         }
 
         public static new Dictionary<string, ObjDBType> ObjFldType
