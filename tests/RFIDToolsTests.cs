@@ -46,6 +46,16 @@ namespace Tests
         }
 
         [Fact]
+        public void RunBatchRunsOnceAndReturnsItsOutput()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            Assert.Equal(RFIDEnvironment.CommonStatusOK, CommonTools.RunBatch("/bin/sh", "-c \"echo run >> " + file + "; echo; echo done\"", out List<string> output));
+            Assert.Equal(new[] { "done" }, output);
+            Assert.Single(File.ReadAllLines(file));
+            File.Delete(file);
+        }
+
+        [Fact]
         public void ConnectionStringIsParsed()
         {
             var parts = CommonTools.ParseDbConnectionString("Data Source=srv\\SQL; Initial Catalog=RFID;User ID=sa;Password=p;Timeout=5");

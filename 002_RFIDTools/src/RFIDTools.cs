@@ -811,7 +811,7 @@ namespace RFIDTools
                     StandardOutputEncoding = Encoding.GetEncoding(1251)
                 };
 
-                using (Process newProcess = Process.Start(processInfo))
+                using (Process newProcess = new Process { StartInfo = processInfo })
                 {
                     // Only non-blank lines are kept. They are collected on the output-reading
                     // thread.
@@ -821,8 +821,8 @@ namespace RFIDTools
                             retVal.Add(e.Data);
                     };
 
-                    newProcess.BeginOutputReadLine();
                     newProcess.Start();
+                    newProcess.BeginOutputReadLine();
                     newProcess.WaitForExit();
                     newProcess.Close();
                 }
