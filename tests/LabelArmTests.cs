@@ -112,6 +112,7 @@ namespace Tests
             Assert.Same(codes[0], Constants.ToGS1ItemRef("Куртка (04601234567893)", codes));
             Assert.Equal("", Constants.ToGTINCode("Куртка", codes));
             Assert.Null(Constants.ToGS1ItemRef(" ", codes));
+            Assert.Equal("Все товары", new GS1ItemRef { Name = "Все товары", Number = "-1" }.ToString());
         }
 
         [Fact]

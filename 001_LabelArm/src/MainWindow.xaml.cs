@@ -720,12 +720,10 @@ namespace LabelArm
 
     private bool GtinEntryItem(Object obj)
     {
-      if (!(obj is string)) return false;
+      if (!(obj is GS1ItemRef)) return false;
 
-      var str = (string)obj;
+      var str = obj.ToString();
 
-      // This filter matches only string items. The combo is bound to GS1ItemRef items, so a
-      // non-empty filter hides any item that is not a string.
       if (string.IsNullOrEmpty(gtinFilter)) return true;
 
       if (str.ToLower().Contains(gtinFilter.ToLower())) return true;
@@ -879,6 +877,8 @@ namespace LabelArm
         }
 
         UpdateEnableWindow();
+        // The mode chosen in XAML was applied before the lists existed, so it is applied again.
+        ReSelectMode(true);
       }
       catch (Exception ex)
       {
@@ -1148,8 +1148,7 @@ namespace LabelArm
       UpdateEnableWindow();
       UpdateCodes();
       LoadHistoryData();
-      // The mode is selected again only when the options dialog did not exit with OK.
-      ReSelectMode(!WinOptions.IsExitOK);
+      ReSelectMode(true);
       if (string.IsNullOrWhiteSpace(config.Organization)) return;
       btnUploadNalog.DataContext = this;
     }
@@ -1176,7 +1175,7 @@ namespace LabelArm
       UpdateEnableWindow();
       UpdateCodes();
       LoadHistoryData();
-      ReSelectMode(!WinOptions.IsExitOK);
+      ReSelectMode(true);
     }
 
     private void miHelp_Click(object sender, RoutedEventArgs e)

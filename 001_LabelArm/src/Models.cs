@@ -154,9 +154,12 @@ namespace LabelArm
         public string Name { get; set; }
         public string Number { get; set; }
 
+        /// <summary>
+        /// «Name (Number)»; the «Все товары» entry (Number "-1") shows as its name alone.
+        /// </summary>
         public override string ToString()
         {
-            return string.Format("{0} ({1})", Name, Number);
+            return Number == "-1" ? Name : string.Format("{0} ({1})", Name, Number);
         }
     }
 

@@ -59,18 +59,19 @@ namespace LabelArm
 
             MainWindow.config = Common.ReadCommonConfiguration();
             config = MainWindow.config;
-            // Without a stored configuration, the fields stay empty and Button_Click creates one.
-            if (config == null) return;
-
-            tbLogin.Text = config.GLN;
-            tbGS1Login.Text = config.GS1OrgLogin;
-            tbPass.Password = config.GS1Password;
 
             //Обработка сообщений об ошибке
             tbInfologin.DataContext = MainWindow.notifyMessage;
             // The password box shares the notification object so its bindings see the same
             // messages as the info box.
             tbPass.DataContext = MainWindow.notifyMessage;
+
+            // Without a stored configuration, the fields stay empty and Button_Click creates one.
+            if (config == null) return;
+
+            tbLogin.Text = config.GLN;
+            tbGS1Login.Text = config.GS1OrgLogin;
+            tbPass.Password = config.GS1Password;
 
             //Загружаем историю GTIN с GS1
             WinOptions.LoadGS1ItemHistory();

@@ -979,7 +979,9 @@ namespace LabelArm
 
                 result = MainWindow.curReaderLicense.IsLicensed ? string.Format("Считыватель {0} запущен успешно.", config.ReaderAddress) : string.Format("Считыватель {0}: {1} работает в ДЕМОНСТРАЦИОННОМ режиме.", MainWindow.curReaderLicense.Name, MainWindow.curReaderLicense.Serial);
 
-                // Subscription happens only after every setup command succeeded.
+                // Subscription happens only after every setup command succeeded; the new client
+                // hands its tags to the Interactor as PreStartCommands does.
+                LabelArm.RFID.Interactor.client.OnMessageEvent += LabelArm.RFID.Interactor.Client_OnMessageEvent;
                 LabelArm.RFID.Interactor.client.Subscribe(config.ReaderAddress);
       
                 Common.StopReadCommand();    
@@ -1304,6 +1306,7 @@ namespace LabelArm
                 Common.UpdateValueAppSettings("WorkingPath", settings.WorkingPathStr);
 
                 MainWindow.config.WorkingPath = settings.WorkingPathStr;
+                Common.SaveConfig(MainWindow.config);
                 this.UpdateSettings();
             }
         }

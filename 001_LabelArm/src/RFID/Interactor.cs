@@ -155,11 +155,8 @@ namespace LabelArm.RFID
 
         public static bool CheckRFIDConfig(CommonConfiguration cfg)
         {
-            // The first configuration passed in is kept; later calls do not replace it.
-            if (config == null)
-            {
-                config = cfg;
-            }
+            // Each call takes the configuration in force; the options window replaces it.
+            config = cfg;
 
             if (config == null) return false;
             if (string.IsNullOrWhiteSpace(config.ReaderAddress)) return false;

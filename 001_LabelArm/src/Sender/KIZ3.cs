@@ -40,8 +40,8 @@ namespace LabelArm.Sender
         }
 
         /// <summary>
-        /// Returns true when the dialog is cancelled as well as after a write; false only for empty
-        /// input or a declined overwrite or merge prompt.
+        /// Returns true only when a file was written; false for empty input, a cancelled dialog or
+        /// a declined overwrite or merge prompt.
         /// </summary>
         public static bool UnloadNalogFile(List<MessageTagData> filteredData)
         {
@@ -143,9 +143,10 @@ namespace LabelArm.Sender
                 }
 
                 History.AddHistoryTag();
+                return true;
             }
 
-            return true;
+            return false;
         }
         
         /// <summary>

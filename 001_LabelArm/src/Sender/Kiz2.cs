@@ -260,9 +260,10 @@ namespace LabelArm.Sender
                 }
 
                 XML.History.AddHistoryTag();
+                return true;
             }
 
-            return true;
+            return false;
         }
 
 
