@@ -187,7 +187,8 @@ namespace LabelArm
       Task<bool> task = new Task<bool>(() =>
         {
           string errMsg = Common.PreStartCommands();
-          return true;
+          if (!string.IsNullOrWhiteSpace(errMsg)) Message.Show(errMsg, AlarmStatus.Error);
+          return string.IsNullOrWhiteSpace(errMsg);
         });
       task.Start();
 
@@ -416,11 +417,15 @@ namespace LabelArm
         int sentCount = 0;
         int markCount = 0;
         if (lv == null || lv.Items == null) return;
-        // Copies the items into an array so counting does not enumerate the live collection while
-        // the UI thread changes it. isWorking is checked again so the count stops when the window
-        // closes.
-        MessageTagData[] arr = new MessageTagData[lv.Items.Count];
-        lv.Items.CopyTo(arr, 0);
+        // Copies the items into an array on the UI thread, which owns the collection, so counting
+        // does not enumerate the live collection while the UI thread changes it. isWorking is
+        // checked again so the count stops when the window closes.
+        MessageTagData[] arr = null;
+        this.Dispatcher.Invoke(new Action(() =>
+        {
+          arr = new MessageTagData[lv.Items.Count];
+          lv.Items.CopyTo(arr, 0);
+        }));
         foreach (MessageTagData item in arr)
 	      {
           if (!isWorking) return;
@@ -490,13 +495,12 @@ namespace LabelArm
           }
           try
           {
-            while (RFID.Interactor.msgQueue.TryDequeue(out _tag))
+            // Caps one drain pass: the check runs before a tag is taken from the queue, so at most
+            // 21 tags are handled before the outer loop sleeps 50 ms and starts a new pass over the
+            // same queue.
+            while (readMarkCount <= 20 && RFID.Interactor.msgQueue.TryDequeue(out _tag)) //ограничение 20 чтений
             {
               if (!isRun) break;
-              // Caps one drain pass: the check runs before the increment, so at most 21 tags are
-              // handled before the outer loop sleeps 50 ms and starts a new pass over the same
-              // queue.
-              if (readMarkCount > 20) break; //ограничение 20 чтений
               if (RFID.Interactor.msgQueue == null) break;
               GetMessageHelper(_tag);
               readMarkCount++;
@@ -959,9 +963,6 @@ namespace LabelArm
     private void btnFilter_Click(object sender, RoutedEventArgs e)
     {
       FilterRefreshEvents();
-      // The filter text is cleared only after the predicate is installed. The view keeps filtering
-      // with an empty string, so only the status filter applies on the next refresh of the view.
-      strFilter = string.Empty;
       UpdateCounters();
     }
 
@@ -977,8 +978,9 @@ namespace LabelArm
       }
       ListView lv = (ListView)sender;
       // Sorting uses the column's DisplayMemberBinding path. Template columns have no binding, so
-      // the cast gives null and reading its path throws.
+      // a click on their header sorts nothing.
       Binding b = (Binding)column.Column.DisplayMemberBinding;
+      if (b == null) return;
       Common.Sort(lv, b.Path.Path, direction);
       _lastHeaderClicked = column;
       _lastDirection = direction;
@@ -1051,7 +1053,6 @@ namespace LabelArm
         if (isWrited)
         {
           FilterRefreshEvents();
-          strFilter = string.Empty;
           UpdateCounters();
           Message.Show("Отчет сохранен успешно");
         }

@@ -68,6 +68,7 @@ namespace LabelArm
         /// </summary>
         double interval = 200;
         Timer timer = null;
+        static readonly object lockCheck = new object();
         TimeSpan waitTimeSpan = new TimeSpan(0, 0, 30);
 
         public ServiceManager()
@@ -93,7 +94,11 @@ namespace LabelArm
 
         private void CheckStateProc(object sender, ElapsedEventArgs e)
         {
-            CheckState();
+            // A tick that comes while the previous check still runs is skipped, so checks never
+            // overlap on the shared status fields.
+            if (!System.Threading.Monitor.TryEnter(lockCheck)) return;
+            try { CheckState(); }
+            finally { System.Threading.Monitor.Exit(lockCheck); }
         }
 
         private void CheckState()
@@ -140,6 +145,7 @@ namespace LabelArm
                     }
                 }
             }
+            foreach (ServiceController service in services) service.Dispose();
         }
 
         public bool IsStart

@@ -55,7 +55,6 @@ namespace LabelArm
         {
             WinOptions.settings = new SettingsOptions();
             WinOptions.settings.Load();
-            MainWindow.config.WorkingPath = WinOptions.settings.WorkingPath;
 
             MainWindow.config = Common.ReadCommonConfiguration();
             config = MainWindow.config;
@@ -66,15 +65,16 @@ namespace LabelArm
             // messages as the info box.
             tbPass.DataContext = MainWindow.notifyMessage;
 
+            //Загружаем историю GTIN с GS1
+            WinOptions.LoadGS1ItemHistory();
+
             // Without a stored configuration, the fields stay empty and Button_Click creates one.
             if (config == null) return;
+            MainWindow.config.WorkingPath = WinOptions.settings.WorkingPath;
 
             tbLogin.Text = config.GLN;
             tbGS1Login.Text = config.GS1OrgLogin;
             tbPass.Password = config.GS1Password;
-
-            //Загружаем историю GTIN с GS1
-            WinOptions.LoadGS1ItemHistory();
         }
 
         /// <summary>
@@ -166,13 +166,21 @@ namespace LabelArm
                     // The poller runs on a pool thread while the load runs on another. It only
                     // ends when StatusNum reaches 100 or isPBarUpdate is cleared, so
                     // StopProgresBarUpdate must be called on every path that passes this point.
+                    // The counter left at 100 by an earlier load is cleared first.
+                    WinOptions.StatusNum = 0;
                     ThreadPool.QueueUserWorkItem(new WaitCallback(StartProgresBarUpdate));
 
                     //Асинхронная загрузка в отдельном потоке.
-                    bool isLoaded = await LoadGSItemsAsync();
-                    // This call is made only after a successful await. If LoadGSItemsAsync throws,
-                    // control jumps to the outer catch.
-                    StopProgresBarUpdate();
+                    bool isLoaded;
+                    try
+                    {
+                        isLoaded = await LoadGSItemsAsync();
+                    }
+                    finally
+                    {
+                        // Runs when the load throws too, before control goes to the outer catch.
+                        await StopProgresBarUpdate();
+                    }
                     if (!isLoaded)
                         return;
                 }
@@ -251,13 +259,13 @@ namespace LabelArm
         /// <summary>
         /// Остановка ProgresBar
         /// </summary>
-        private void StopProgresBarUpdate()
+        private async Task StopProgresBarUpdate()
         {
             // Forcing StatusNum to 100 makes the poller take its break even if the load never
-            // reported completion. The 200 ms sleep matches the poll interval, so the last Invoke
-            // can run before the bar is hidden.
+            // reported completion. The 200 ms wait matches the poll interval and leaves the UI
+            // thread free, so the last Invoke can run before the bar is hidden.
             WinOptions.StatusNum = 100;
-            Thread.Sleep(200);
+            await Task.Delay(200);
 
             isPBarUpdate = false;
             pbar.Dispatcher.Invoke(new Action(() =>
@@ -370,8 +378,8 @@ namespace LabelArm
 
             try
             {
-                // On the first use the dialog opens in the working folder. After that it opens at
-                // the last chosen file.
+                // On the first use the dialog opens in the working folder. After that it opens in
+                // the folder of the last chosen file.
                 if (String.IsNullOrWhiteSpace(WinOptions.lastGTINFile))
                 {
                     WinOptions.lastGTINFile = MainWindow.config.WorkingPath;
@@ -380,7 +388,7 @@ namespace LabelArm
                 //Параметры стандартного окна
                 OpenFileDialog openFileDialog = new OpenFileDialog()
                 {
-                    InitialDirectory = WinOptions.lastGTINFile,
+                    InitialDirectory = File.Exists(WinOptions.lastGTINFile) ? Path.GetDirectoryName(WinOptions.lastGTINFile) : WinOptions.lastGTINFile,
                     Filter = "Excel files (*.xlsx)|*.xlsx|All files (*.*)|*.*",
                     FilterIndex = 1,
                     RestoreDirectory = true,

@@ -168,7 +168,7 @@ namespace LabelArm
             settings.FilterStr = settings.Filter.FirstOrDefault
             (
                 x => x.StartsWith(string.Format("({0})", config.Filter))
-            ) ?? (settings.Filter.Count > 0 ? settings.Filter[1] : string.Empty);
+            ) ?? (settings.Filter.Count > 0 ? settings.Filter[0] : string.Empty);
 
 
             settings.OrganizationStr = config.Organization;
@@ -315,11 +315,12 @@ namespace LabelArm
 
                         await LoadGSItemsAsync();
 
+                        StatusNum = 0;
                         ThreadPool.QueueUserWorkItem(new WaitCallback(StartProgresBarUpdate));
 
                         await LoadGSItemsAsync();
 
-                        StopProgresBarUpdate();
+                        await StopProgresBarUpdate();
 
                         if (!IsCheckLoginLicense(config.GLN, ref MainWindow.config.Organization))
                         {
@@ -378,13 +379,14 @@ namespace LabelArm
         }
 
         /// <summary>
-        /// Sets 100 and waits one second so the poller can show a full bar before it is hidden.
+        /// Sets 100 and waits one second, without holding the UI thread, so the poller can show a
+        /// full bar before it is hidden.
         /// </summary>
-        private void StopProgresBarUpdate()
+        private async Task StopProgresBarUpdate()
         {
             StatusNum = 100;
 
-            Thread.Sleep(1000);
+            await Task.Delay(1000);
             isPBarUpdate = false;
 
             pbar.Dispatcher.Invoke(new Action(() =>
@@ -411,11 +413,12 @@ namespace LabelArm
                     }    
                 }
 
+                StatusNum = 0;
                 ThreadPool.QueueUserWorkItem(new WaitCallback(StartProgresBarUpdate));
 
                 await LoadGSItemsAsync();
 
-                StopProgresBarUpdate();   
+                await StopProgresBarUpdate();   
 
             }
             finally
@@ -1161,7 +1164,7 @@ namespace LabelArm
                 MainWindow.config.ReaderAddress = settings.ReaderAddressStr;
                 MainWindow.config.ReaderModel = settings.ReaderModelStr;
 
-                if(!string.IsNullOrWhiteSpace(oldConfig.ReaderAddress) || !(oldConfig.ReaderAddress.ToLower().Equals(MainWindow.config.ReaderAddress.ToLower()) && oldConfig.ReaderModel.Equals(MainWindow.config.ReaderModel) && isReady))
+                if(!string.IsNullOrWhiteSpace(oldConfig.ReaderAddress) && !(oldConfig.ReaderAddress.ToLower().Equals(MainWindow.config.ReaderAddress.ToLower()) && oldConfig.ReaderModel.Equals(MainWindow.config.ReaderModel) && isReady))
                     Common.DeleteReader(oldConfig.ReaderAddress);
 
 
@@ -1369,7 +1372,7 @@ namespace LabelArm
 
         /// <summary>
         /// File load: the licence must cover the GLN, and the GLN must start with the organisation
-        /// code before a file is chosen. Any failure unchecks the box or is silently ignored.
+        /// code before a file is chosen. A failed load unchecks the box and shows its error.
         /// </summary>
         private async void cbxReloadGTINFromFile_Checked(object sender, RoutedEventArgs e)
         {
@@ -1391,14 +1394,14 @@ namespace LabelArm
                     return;
                 }
                 
-                // On first use the dialog opens in the working folder; later it starts from the
-                // last file chosen.
+                // On first use the dialog opens in the working folder; later it starts in the
+                // folder of the last file chosen.
                 if (string.IsNullOrWhiteSpace(lastGTINFile))
                     lastGTINFile = MainWindow.config.WorkingPath;
 
                 WinForms.OpenFileDialog dialog = new WinForms.OpenFileDialog()
                 {
-                    InitialDirectory = lastGTINFile,
+                    InitialDirectory = File.Exists(lastGTINFile) ? Path.GetDirectoryName(lastGTINFile) : lastGTINFile,
                     Filter = "Excel files (*.xlsx)|*.xlsx|All files (*.*)|*.*",
                     FilterIndex = 1,
                     RestoreDirectory = true,
@@ -1417,7 +1420,11 @@ namespace LabelArm
                 lastGTINFile = dialog.FileName;
                 await LoadGSItemsFromFileAsync();                
             }
-            catch { }
+            catch (Exception ex)
+            {
+                cbxReloadGTINFromFile.IsChecked = false;
+                Message.Show(ex.Message, AlarmStatus.Error);
+            }
 
             finally
             {

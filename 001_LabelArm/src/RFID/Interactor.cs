@@ -23,8 +23,8 @@ namespace LabelArm.RFID
                 // In local mode the stored flag is returned without contacting the server.
                 if (IsLocal) return isServerOnline;
 
-                // wasNull is true when a client already existed; that client is closed and cleared
-                // in finally, while a client created inside this getter is kept.
+                // wasNull is true when a client already existed; that client is kept, while a client
+                // created inside this getter is closed and cleared in finally.
                 bool wasNull = client != null;
                 try
                 {
@@ -39,7 +39,7 @@ namespace LabelArm.RFID
                 }
                 finally
                 {
-                    if (!wasNull)
+                    if (!wasNull && client != null)
                     {
                         client.Close();
                         client = null;
@@ -166,8 +166,7 @@ namespace LabelArm.RFID
             if (string.IsNullOrWhiteSpace(config.ReaderTimeout)) return false;
             if (client == null) return false;
 
-            // Reading IsServerOnline in remote mode closes and clears an existing client, so
-            // client is null after this check passes.
+            // Reading IsServerOnline in remote mode keeps the existing client checked above.
             if (!IsServerOnline) return false;
 
             if (WinOptions.ReaderReadyDic == null) return false;

@@ -19,59 +19,42 @@ namespace LabelArm.Utils
         public static String SerializeToString(Object SerializedObject)
         {
             String szXMLString = String.Empty; 
-            // A null object gives an empty string instead of an exception.
+            // A null object gives an empty string instead of an exception. A serialization
+            // failure reaches the caller as an exception.
             if (SerializedObject == null) return "";
-            try
-            {
-                //создаем объект который будет управлять пространствами имен
-                XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
-                //добавляем в него новое выражение с пустыми выражениями
-                ns.Add("", "");
-                XmlSerializer xmlSer = new XmlSerializer(SerializedObject.GetType());
+            //создаем объект который будет управлять пространствами имен
+            XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
+            //добавляем в него новое выражение с пустыми выражениями
+            ns.Add("", "");
+            XmlSerializer xmlSer = new XmlSerializer(SerializedObject.GetType());
 
-                XmlWriterSettings settings = new XmlWriterSettings();
+            XmlWriterSettings settings = new XmlWriterSettings();
 
-                settings.Encoding = Encoding.UTF8;
-                settings.Indent = true;
-                settings.IndentChars = "\t";
-                settings.NewLineChars = Environment.NewLine;
-                settings.ConformanceLevel = ConformanceLevel.Document;
-                settings.NamespaceHandling = NamespaceHandling.OmitDuplicates;
+            settings.Encoding = Encoding.UTF8;
+            settings.Indent = true;
+            settings.IndentChars = "\t";
+            settings.NewLineChars = Environment.NewLine;
+            settings.ConformanceLevel = ConformanceLevel.Document;
+            settings.NamespaceHandling = NamespaceHandling.OmitDuplicates;
 
 
-                //создаем поток. Хотя мы его и назвали StringWriter, 
-                //но в принципе это просто класс с помощью которого можно создать поток в памяти
+            //создаем поток. Хотя мы его и назвали StringWriter, 
+            //но в принципе это просто класс с помощью которого можно создать поток в памяти
   
-               
-                    using (StringWriter streamWriter = new StringWriterUtf8())
-                    {
-                        //создаем объект записи в поток 
-                        XmlWriter xmlTextWriter = XmlWriter.Create(streamWriter, settings);
+           
+                using (StringWriter streamWriter = new StringWriterUtf8())
+                {
+                    //создаем объект записи в поток 
+                    XmlWriter xmlTextWriter = XmlWriter.Create(streamWriter, settings);
 
-                        // A serialization failure is swallowed, so the result may be a partial
-                        // document or an empty string. Callers cannot tell this apart from
-                        // success.
-                        try
-                        {
-                            //уходит на запись в поток с пространствами имен
-                            xmlSer.Serialize(xmlTextWriter, SerializedObject, ns);
-                        }
-                        catch
-                        {
-                        }
-                    xmlTextWriter.Close();
-                    //вытягиваем готовый результат
-                    szXMLString = streamWriter.ToString();
-                };
+                    //уходит на запись в поток с пространствами имен
+                    xmlSer.Serialize(xmlTextWriter, SerializedObject, ns);
+                xmlTextWriter.Close();
+                //вытягиваем готовый результат
+                szXMLString = streamWriter.ToString();
+            };
 
-                // Any earlier failure, such as constructing the serializer, also returns the text
-                // collected so far, usually empty.
-                return szXMLString;
-            }
-            catch
-            {
-                return szXMLString;
-            }
+            return szXMLString;
         }
 
 
