@@ -97,6 +97,10 @@ namespace Tests
             Assert.Equal("none", read.GetSingleValue(null, new List<string> { "Reader", "Power" }, "none"));
             Assert.Equal(1.5m, read.GetSingleValue(null, new List<string> { "Reader", "Missing" }, 1.5m));
             Assert.Single(read.GetParameters(null, new List<string> { "Reader" }));
+
+            cfg.SetValue(new List<string> { "Reader" }, new ValueParameter { Name = "Name", Value = "A\u0001" }, true);
+            Assert.False(cfg.Serialize(new FileInfo(file)));
+            File.Delete(file);
         }
 
         [Fact]

@@ -765,7 +765,9 @@ namespace RFIDTools
 
             IPHostEntry hostEntry = Dns.GetHostEntry(hostNameOrAddress);
 
-            if (hostEntry.AddressList.Length == 0)
+            // SendARP takes an IPv4 address, so the first IPv4 address of the host is used.
+            IPAddress address = hostEntry.AddressList.FirstOrDefault(item => item.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+            if (address == null)
                 return null;
 
             byte[] macAddr = new byte[6];
@@ -773,7 +775,7 @@ namespace RFIDTools
 
             // IPAddress.Address is only meaningful for IPv4, and SendARP returns nonzero on
             // failure.
-            if (SendARP((int)hostEntry.AddressList[0].Address, 0, macAddr, ref macAddrLen) != 0)
+            if (SendARP((int)address.Address, 0, macAddr, ref macAddrLen) != 0)
                 return null;
 
             StringBuilder macAddressString = new StringBuilder();
@@ -873,11 +875,12 @@ namespace RFIDTools
 
         private static bool IsHostAccessible(string hostNameOrAddress)
         {
-            Ping ping = new Ping();
+            using (Ping ping = new Ping())
+            {
+                PingReply reply = ping.Send(hostNameOrAddress, PING_TIMEOUT); // 1 second timeOut
 
-            PingReply reply = ping.Send(hostNameOrAddress, PING_TIMEOUT); // 1 second timeOut
-
-            return (reply.Status == IPStatus.Success);
+                return (reply.Status == IPStatus.Success);
+            }
         }
 
 
@@ -894,9 +897,8 @@ namespace RFIDTools
             {
                 foreach (var item in allElements)
                 {
-                    // A value that contains '=' is cut off at that character, because only
-                    // param[1] is kept.
-                    string[] param = item.Split('=');
+                    // Only the first '=' separates the key, so a value may contain '='.
+                    string[] param = item.Split(new char[] { '=' }, 2);
                     if (param.Length <= 1) continue;
 
                     string curKey = param[0];

@@ -63,7 +63,7 @@ namespace XMLConfig
             {
                 ConfigurationObject = new ERFIDConfig();
                 if (!string.IsNullOrWhiteSpace(strStatus))
-                    throw new Exception((string.IsNullOrWhiteSpace(strStatus) ? "" : strStatus + Environment.NewLine + Environment.NewLine) + "Deserialize as \"ERFIDConfig\" Exception:" + Environment.NewLine + strStatus);
+                    throw new Exception("Deserialize as \"ERFIDConfig\" Exception:" + Environment.NewLine + strStatus);
             }
 
             
@@ -102,7 +102,7 @@ namespace XMLConfig
             {
                 ConfigurationObject = new ERFIDConfig();
                 if (!string.IsNullOrWhiteSpace(strStatus))
-                    throw new Exception((string.IsNullOrWhiteSpace(strStatus) ? "" : strStatus + Environment.NewLine + Environment.NewLine) + "Deserialize as \"ERFIDConfig\" Exception:" + Environment.NewLine + strStatus);
+                    throw new Exception("Deserialize as \"ERFIDConfig\" Exception:" + Environment.NewLine + strStatus);
             }
         }
 
@@ -242,11 +242,8 @@ namespace XMLConfig
                 {
                     var xmlWriter = XmlWriter.Create(stringWriter, xmlWriterSettings);
 
-                    try
-                    {
-                        xmlSerializer.Serialize(xmlWriter, ConfigurationObject, new XmlSerializerNamespaces()); 
-                    }
-                    catch { }
+                    // A serialization error gives null.
+                    xmlSerializer.Serialize(xmlWriter, ConfigurationObject, new XmlSerializerNamespaces()); 
 
                     xmlWriter.Close();
 
@@ -256,7 +253,7 @@ namespace XMLConfig
                 return strXMLData;
             }
             catch
-            { return strXMLData; }
+            { return null; }
 
         }    
 
@@ -289,13 +286,12 @@ namespace XMLConfig
                     // XmlWriter.Create with a path creates the file or overwrites an existing one.
                     XmlWriter xmlWriter = XmlWriter.Create(FileOutput.FullName, xmlWriterSettings);
 
+                    // A serialization error closes the writer and gives false.
                     try
                     {
                         xmlSerializer.Serialize(xmlWriter, ConfigurationObject, new XmlSerializerNamespaces()); 
                     }
-                    catch { }
-                    
-                    xmlWriter.Close();
+                    finally { xmlWriter.Close(); }
 
                 }
                 catch
@@ -312,16 +308,17 @@ namespace XMLConfig
         /// <summary>
         /// Сохранить
         /// </summary>  
-        public void Save()
+        /// <returns>true when the file was written</returns>
+        public Boolean Save()
         {
             // Does nothing when no file name is known, for example after the default or string
             // constructor.
-            if (string.IsNullOrWhiteSpace(FileName)) return; 
-            if (ConfigurationObject == null) return;
+            if (string.IsNullOrWhiteSpace(FileName)) return false; 
+            if (ConfigurationObject == null) return false;
 
             FileInfo flInfo = new FileInfo(FileName);
 
-            Serialize(flInfo);
+            return Serialize(flInfo);
             
         }
         
@@ -373,8 +370,8 @@ namespace XMLConfig
                         // ActiveSpecified false is treated as enabled whatever Active holds.
                         if ((item as TagParameter).ActiveSpecified && !((item as TagParameter).Active)) continue;
 
-                        // A matching group with no Items is not counted as found, so the walk
-                        // stops and the result stays empty.
+                        // A matching group with no Items is found only at the last path level;
+                        // above it the walk stops and the result stays empty.
                         if ((item as TagParameter).Items != null)
                         {
                             // Reassigning ListItems here does not disturb the loop, because
@@ -385,6 +382,7 @@ namespace XMLConfig
                             ListItems = (item as TagParameter).Items.ToList();
                             IsFind = true;
                         }
+                        else if (i == TagHierarchy.Count - 1) IsFind = true;
                     }
                     else
                     {

@@ -206,9 +206,9 @@ namespace RFIDTools.DBObjects
                     if (Operation.EndsWith("]")) Operation = Operation.Substring(0, Operation.Length - 1);
                     if (Operation.StartsWith("INFO"))
                     {
-                        Operation = "Info" + Operation.Substring(4, 1) + Operation.Substring(5).ToLower();
                         try
                         {
+                            Operation = "Info" + Operation.Substring(4, 1) + Operation.Substring(5).ToLower();
                             Operation = (Type.GetType("RFIDTools.DBObjects." + Operation).GetProperty("RefDBFieldLink").GetValue(null, null)
                                 as Dictionary<InfoRFID.RefDBFieldType, string>)[InfoRFID.RefDBFieldType.ViewDBObject];
                         }
@@ -257,19 +257,23 @@ namespace RFIDTools.DBObjects
             bool isLexeme = false;
             foreach (char sItem in tmpStr.ToCharArray())
             {
+                // A mapped name is replaced only as a whole word outside quoted literals, once the
+                // character after it ends the word.
+                if (!char.IsLetterOrDigit(sItem) && sItem != '_' && !isLexeme && ObjDBFieldLink.ContainsKey(subStr))
+                {
+                    rValue = rValue.Substring(0, rValue.Length - subStr.Length);
+                    rValue += "[" + ObjDBFieldLink[subStr] + "]";
+                    subStr = "";
+                }
                 if (sItem == '\'') isLexeme = !isLexeme;
                 if (sItem == ';') if (!isLexeme) return rValue; // Если обнаружен второй запрос - быстрый выход
                 if (deletechars.Contains(sItem)) continue;
                 rValue += sItem;
                 subStr += sItem;
                 if (splitters.Contains(sItem)) subStr = "";
-                if (ObjDBFieldLink.ContainsKey(subStr))
-                {
-                    rValue = rValue.Substring(0, rValue.Length - subStr.Length);
-                    rValue += "[" + ObjDBFieldLink[subStr] + "]";
-                    subStr = "";
-                }
             }
+            if (!isLexeme && ObjDBFieldLink.ContainsKey(subStr))
+                rValue = rValue.Substring(0, rValue.Length - subStr.Length) + "[" + ObjDBFieldLink[subStr] + "]";
             return rValue;
         }
 
@@ -444,7 +448,7 @@ namespace RFIDTools.DBObjects
             {
                 string cmdText = "DELETE";
                 cmdText += " from " + GetRefDBFieldLink(ResObjectType)[RefDBFieldType.ViewDBObject];
-                if (FilterString != null) if (FilterString.Length > 0) cmdText += ParseFilterString(FilterString, GetObjDBFieldLink(ResObjectType));
+                if (FilterString != null) if (FilterString.Length > 0) cmdText += " " + ParseFilterString(FilterString, GetObjDBFieldLink(ResObjectType));
                 List<Dictionary<string, object>> SqlQueryResult = new List<Dictionary<string, object>>();
                 string Status = CommonTools.execSQL(cmdText, ref SqlQueryResult);
                 return Status;

@@ -457,22 +457,22 @@ namespace RFIDTools.SerializedObjects
                             if (oprStatus != RFIDEnvironment.CommonStatusOK)
                                 throw new Exception(oprStatus);
                             oprStatus = string.Empty;
-                            //
-                            //Выгрузка строк данного документа
-                            //
-                            docProductItems = InfoDocumentProduct.GetDocProductList(infoDoc.GUID);
-                            docDetailItems = InfoDocumentDetail.GetDocUnitList(infoDoc.GUID);
-                            CommonTools.execSQL(@"select distinct pr.* 
+                        }
+                        //
+                        //Выгрузка строк данного документа
+                        //
+                        docProductItems = InfoDocumentProduct.GetDocProductList(infoDoc.GUID);
+                        docDetailItems = InfoDocumentDetail.GetDocUnitList(infoDoc.GUID);
+                        CommonTools.execSQL(@"select distinct pr.* 
      from [dbo].[DOCUMENT] doc inner join
           [dbo].[DOCUMENT_PRODUCT] dpr on  doc.[GUID] = dpr.[DOCUMENT_GUID] inner join 
           [dbo].[VO_PRODUCT_DESC] pr on dpr.[PRODUCT_DESC_GUID] = pr.[GUID]
     where doc.[GUID] = @DOC",
-                                new Dictionary<string, object> { { "DOC", infoDoc.GUID } },
-                                ref tmpList);
-                            foreach (Dictionary<string, object> item in tmpList)
-                            {
-                                productDescItems.Add(new RFIDTools.DBObjects.InfoProductDesc(item));
-                            }
+                            new Dictionary<string, object> { { "DOC", infoDoc.GUID } },
+                            ref tmpList);
+                        foreach (Dictionary<string, object> item in tmpList)
+                        {
+                            productDescItems.Add(new RFIDTools.DBObjects.InfoProductDesc(item));
                         }
                     }
                 }
@@ -492,6 +492,7 @@ namespace RFIDTools.SerializedObjects
                     //
                     infoLocation = null;
                     curProductDesc = null;
+                    infoDocProduct = null;
                     //
                     //Рабочая строка документа
                     //
@@ -500,7 +501,7 @@ namespace RFIDTools.SerializedObjects
                         tmpID = CheckProduct(curDocLine.Номенклатура, ref replyData, out oprStatus, out curProduct);
                         if (!string.IsNullOrWhiteSpace(oprStatus))
                             throw new Exception(oprStatus);
-                        if (!string.IsNullOrWhiteSpace(curDocLine.Номенклатура.Характеристика))
+                        if (curProduct != null && !string.IsNullOrWhiteSpace(curDocLine.Номенклатура.Характеристика))
                         {
                             // Characteristics are first looked up among those already loaded or
                             // created in this message, then in the database, and only then
@@ -527,21 +528,21 @@ namespace RFIDTools.SerializedObjects
                         if (!string.IsNullOrWhiteSpace(tmpID))
                         {
                             infoDocProduct = docProductItems.FirstOrDefault(item => item.PRODUCTGUID == tmpID && item.PRODUCTDESCGUID == (curProductDesc == null ? null : curProductDesc.GUID));
-                            if (infoDocDetail != null)
+                            if (infoDocProduct != null)
                                 docProductItems.Remove(infoDocProduct);
                         }
                         if (!string.IsNullOrWhiteSpace(curDocLine.Номенклатура.ParentID))
                         {
-                            CheckProduct(new XMLTools.Номенклатура { ID = curDocLine.Номенклатура.ParentID }, ref replyData, out oprStatus, out curProduct);
+                            CheckProduct(new XMLTools.Номенклатура { ID = curDocLine.Номенклатура.ParentID }, ref replyData, out oprStatus, out _);
                             if (!string.IsNullOrWhiteSpace(oprStatus))
                                 throw new Exception(oprStatus);
                         }
-                        // A product binding matched by product and characteristic is reused.
-                        // Removing it from the list keeps it from being deleted in the cleanup.
-                        if (infoDoc != null)
+                        // A product binding matched by product and characteristic is reused: the one
+                        // found above, else one still in the list. Removing it from the list keeps it
+                        // from being deleted in the cleanup.
+                        if (infoDoc != null && curProduct != null)
                         {
-                            infoDocProduct = null;
-                            infoDocProduct = docProductItems.FirstOrDefault(item => item.PRODUCTGUID == curProduct.GUID && item.PRODUCTDESCGUID == (curProductDesc == null ? null : curProductDesc.GUID));
+                            infoDocProduct = infoDocProduct ?? docProductItems.FirstOrDefault(item => item.PRODUCTGUID == curProduct.GUID && item.PRODUCTDESCGUID == (curProductDesc == null ? null : curProductDesc.GUID));
                             if (infoDocProduct == null)
                             {
                                 infoDocProduct = new InfoDocumentProduct { PRODUCTGUID = curProduct.GUID, DOCGUID = infoDoc.GUID, PRODUCTDESCGUID = curProductDesc == null ? null : curProductDesc.GUID };
@@ -1197,7 +1198,7 @@ namespace RFIDTools.SerializedObjects
                 tmpStatus = CommonTools.execSQL(@"insert into dbo.DOCUMENT_PURPOSE_ACTION (DOCUMENT_PURPOSE_GUID, DOCUMENT_STATUS, DOCUMENT_ACTION_GUID) VALUES (@GUID, 4, 'SET_STATUS_NF');", new Dictionary<string, object> { { "GUID", purposeGUID } });
             }
             //Для инвенты устанавливаем наоборот. Инвента - знак из прихода.
-            if (docClass == "IN")
+            if (docClass == "1SINVENT")
             {
                 tmpStatus = CommonTools.execSQL(@"insert into dbo.DOCUMENT_PURPOSE_ACTION (DOCUMENT_PURPOSE_GUID, DOCUMENT_STATUS, DOCUMENT_ACTION_GUID) VALUES (@GUID, 2, 'SET_LOCATION');", new Dictionary<string, object> { { "GUID", purposeGUID } });
                 tmpStatus = CommonTools.execSQL(@"insert into dbo.DOCUMENT_PURPOSE_ACTION (DOCUMENT_PURPOSE_GUID, DOCUMENT_STATUS, DOCUMENT_ACTION_GUID) VALUES (@GUID, 2, 'SET_STATUS_NF');", new Dictionary<string, object> { { "GUID", purposeGUID } });

@@ -94,7 +94,7 @@ namespace RFIDTools.SerializedObjects
             String tmpStatus = "";
             try
             {
-                input = inputFile.Open(FileMode.Open);
+                input = inputFile.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             catch (Exception ex)
             {
@@ -248,20 +248,15 @@ namespace RFIDTools.SerializedObjects
                 using (StringWriter sw = new StringWriterUtf8())
                 {
                     XmlWriter xw = XmlTextWriter.Create(sw, xws);
-                    try
-                    {
-                        // An empty namespaces object stops the serializer from adding the xsi and
-                        // xsd declarations. Serialization errors are swallowed, so a partial or
-                        // empty string may be returned.
-                        xs.Serialize(xw, this.SerializedObject, new XmlSerializerNamespaces());
-                    }
-                    catch { };
+                    // An empty namespaces object stops the serializer from adding the xsi and
+                    // xsd declarations. A serialization error gives null.
+                    xs.Serialize(xw, this.SerializedObject, new XmlSerializerNamespaces());
                     xw.Close();
                     result = sw.ToString();
                 }
                 return result;
             }
-            catch { return result; }
+            catch { return null; }
         }
 
         /// <summary>
@@ -289,13 +284,11 @@ namespace RFIDTools.SerializedObjects
 
                 try
                 {
-                    // Serialization errors are swallowed, so true can still be returned for an
-                    // incomplete file. false comes only from a missing object, a null target, or a
-                    // failure to create the writer.
+                    // A serialization error closes the writer and gives false, as do a missing
+                    // object, a null target and a failure to create the writer.
                     xs.Serialize(xw, this.SerializedObject, new XmlSerializerNamespaces());
                 }
-                catch { };
-                xw.Close();
+                finally { xw.Close(); }
             }
             catch { return false; }
 
@@ -340,18 +333,6 @@ namespace RFIDTools.SerializedObjects
 
             // Считаем текущую дату с сервера
             CommonTools.execSQL("select convert(varchar, GETDATE(), 126) as [SrvDate]", ref tmpQueryResult2);
-            if (tmpQueryResult2.Count > 0)
-            {
-                try
-                {
-                    sqlStr = "exec SET_SYS_SETINGS @paramname = @PARAM, @paramvalue = @DATE";
-                    prms = new Dictionary<string, object>();
-                    prms.Add("PARAM", SYNCH_DATE_PARAM);
-                    prms.Add("DATE", tmpQueryResult2[0]["SrvDate"]);
-                    CommonTools.execSQL(sqlStr, prms);
-                }
-                catch { }
-            }
 
             if (enableXmlDocSynch)
             {
@@ -424,6 +405,21 @@ namespace RFIDTools.SerializedObjects
                 #region Карточки
                 GenUnitInfo(lastSynchDate, ref result);
                 #endregion Карточки
+            }
+
+            // The server date read before the export becomes the new synchronisation date only
+            // once the export has been built, so a failed export is repeated next time.
+            if (tmpQueryResult2.Count > 0)
+            {
+                try
+                {
+                    sqlStr = "exec SET_SYS_SETINGS @paramname = @PARAM, @paramvalue = @DATE";
+                    prms = new Dictionary<string, object>();
+                    prms.Add("PARAM", SYNCH_DATE_PARAM);
+                    prms.Add("DATE", tmpQueryResult2[0]["SrvDate"]);
+                    CommonTools.execSQL(sqlStr, prms);
+                }
+                catch { }
             }
             return result;
         }
@@ -618,7 +614,7 @@ namespace RFIDTools.SerializedObjects
             msg.ВидДокументаSpecified = true;
             msg.ТипДокумента = docInfo.DOCUMENT_PURPOSE;
             // The document class is sent only for non-inventory documents.
-            if (msg.ВидДокумента == ВидыДокументов.Документ) msg.КлассДокумента = GetDocClassByName(docInfo.DOCUMENT_TYPE_CODE);
+            if (msg.ВидДокумента == ВидыДокументов.Документ) msg.КлассДокумента = GetDocClassByName(docInfo.DOCUMENT_CLASS);
             msg.НомерДокумента = docInfo.NUMBER;
             if (docInfo.DATE.HasValue) { msg.Дата = Convert.ToDateTime(docInfo.DATE); msg.ДатаSpecified = true; }
             msg.ТипПроводки = ТипПроводки.Обычный;
