@@ -1198,10 +1198,9 @@ namespace RFIDTools.SerializedObjects
                 tmpStatus = CommonTools.execSQL(@"insert into dbo.DOCUMENT_PURPOSE_ACTION (DOCUMENT_PURPOSE_GUID, DOCUMENT_STATUS, DOCUMENT_ACTION_GUID) VALUES (@GUID, 4, 'SET_STATUS_NF');", new Dictionary<string, object> { { "GUID", purposeGUID } });
             }
             //Для инвенты устанавливаем наоборот. Инвента - знак из прихода.
-            if (docClass == "1SINVENT")
+            //Инвентаризация приходит классом STATUS; 2 местоположение и 2 "Не найден" уже заданы выше.
+            if (docClass == "STATUS")
             {
-                tmpStatus = CommonTools.execSQL(@"insert into dbo.DOCUMENT_PURPOSE_ACTION (DOCUMENT_PURPOSE_GUID, DOCUMENT_STATUS, DOCUMENT_ACTION_GUID) VALUES (@GUID, 2, 'SET_LOCATION');", new Dictionary<string, object> { { "GUID", purposeGUID } });
-                tmpStatus = CommonTools.execSQL(@"insert into dbo.DOCUMENT_PURPOSE_ACTION (DOCUMENT_PURPOSE_GUID, DOCUMENT_STATUS, DOCUMENT_ACTION_GUID) VALUES (@GUID, 2, 'SET_STATUS_NF');", new Dictionary<string, object> { { "GUID", purposeGUID } });
                 tmpStatus = CommonTools.execSQL(@"insert into dbo.DOCUMENT_PURPOSE_ACTION (DOCUMENT_PURPOSE_GUID, DOCUMENT_STATUS, DOCUMENT_ACTION_GUID) VALUES (@GUID, 1, 'SET_STATUS_REMOVED');", new Dictionary<string, object> { { "GUID", purposeGUID } });
                 tmpStatus = CommonTools.execSQL(@"insert into dbo.DOCUMENT_PURPOSE_ACTION (DOCUMENT_PURPOSE_GUID, DOCUMENT_STATUS, DOCUMENT_ACTION_GUID) VALUES (@GUID, 4, 'SET_STATUS_REMOVED');", new Dictionary<string, object> { { "GUID", purposeGUID } });
             }
