@@ -234,9 +234,9 @@ namespace LabelArm
             Common.WaitBar(this, true);
             try
             {
-                 AsyncStatus size = await TestReaderAsync();
+                 AsyncStatus status = await TestReaderAsync();
 
-                switch (size)
+                switch (status)
                 {
                     case AsyncStatus.NoError:
                     case AsyncStatus.ServerFailed:
@@ -251,9 +251,9 @@ namespace LabelArm
                         }
                         else
                         {
-                            MessageBoxResult queryCountry = MessageBox.Show("Сохранить данные для лицензии в файл?", "Маркировка RFID", MessageBoxButton.YesNo);                            
+                            MessageBoxResult answer = MessageBox.Show("Сохранить данные для лицензии в файл?", "Маркировка RFID", MessageBoxButton.YesNo);                            
 
-                            if (queryCountry == MessageBoxResult.Yes)
+                            if (answer == MessageBoxResult.Yes)
                             {
                                 var dialog = new WinForms.SaveFileDialog();
                                 dialog.InitialDirectory = Directory.GetCurrentDirectory();
@@ -666,16 +666,16 @@ namespace LabelArm
             List<dataObjectRecord> bufList = new List<dataObjectRecord>();          
             int maxInterval = 50;
             double statusPartNum = ((double)StatusNumLoadData) / (double)GTINList.Length;
-            int cc = 0;
+            int batchIndex = 0;
             bool isLoop = true;
             while (isLoop)
             {
-                string[] busItems = GTINList.Skip(maxInterval*cc).ToArray();
+                string[] batch = GTINList.Skip(maxInterval*batchIndex).ToArray();
 
                 // The tail of 50 or fewer GTINs is sent as the final request and ends the loop.
-                if(busItems.Length <= maxInterval)
+                if(batch.Length <= maxInterval)
                 {
-                    getDataOperationReturn items = gs1Req.GetItemByGTIN(busItems, "RU", false, false, false, false, false);
+                    getDataOperationReturn items = gs1Req.GetItemByGTIN(batch, "RU", false, false, false, false, false);
 
                     // A null reply stops the loop and keeps only the records gathered so far.
                     if (items == null || items.DataRecord == null)
@@ -691,8 +691,8 @@ namespace LabelArm
                     break;
                 }
 
-                busItems = busItems.Take(maxInterval).ToArray();
-                getDataOperationReturn itemsGS = gs1Req.GetItemByGTIN(busItems, "RU", false, false, false, false, false);
+                batch = batch.Take(maxInterval).ToArray();
+                getDataOperationReturn itemsGS = gs1Req.GetItemByGTIN(batch, "RU", false, false, false, false, false);
                 
                 if (itemsGS == null || itemsGS.DataRecord == null)
                 {
@@ -701,7 +701,7 @@ namespace LabelArm
 
                 bufList.AddRange(itemsGS.DataRecord);
 
-                cc++;
+                batchIndex++;
                 StatusNum = StatusNum +(int)(statusPartNum * maxInterval);  
             }
 
@@ -947,10 +947,10 @@ namespace LabelArm
                         throw new Exception("Не удалось запустить считыватель");
                 }
                                                
-                string type2 = Common.GetReaderType(config.ReaderModel);
+                string readerType = Common.GetReaderType(config.ReaderModel);
 
                 // A TCPReader is treated as licensed without a licence query.
-                if (type2.Equals("TCPReader"))
+                if (readerType.Equals("TCPReader"))
                 {
                     MainWindow.curReaderLicense.Name = config.ReaderAddress;
                     MainWindow.curReaderLicense.IsLicensed = true;
@@ -1072,14 +1072,14 @@ namespace LabelArm
         private void ReaderRemove()
         {
             ERFID.CommunicationClient.Interfaces.RFIDCommandResult res = null;
-            bool clientIsNull = LabelArm.RFID.Interactor.client != null;
+            bool hadClient = LabelArm.RFID.Interactor.client != null;
 
             try
             {
                 if (string.IsNullOrWhiteSpace(settings.ReaderAddressStr))
                     throw new Exception("Не указан адрес считывателя.");
 
-                if(!clientIsNull)
+                if(!hadClient)
                     LabelArm.RFID.Interactor.client = new ERFID.CommunicationClient.Client(ERFID.CommunicationClient.Interfaces.ProtocolType.InTime);
 
                 if (!LabelArm.RFID.Interactor.IsServerOnline)
@@ -1115,7 +1115,7 @@ namespace LabelArm
             }          
             finally
             {
-                if (!clientIsNull)
+                if (!hadClient)
                 {
                     if (LabelArm.RFID.Interactor.client != null)
                     {
@@ -1137,7 +1137,7 @@ namespace LabelArm
             MainWindow.curReaderLicense.Clear();
             AsyncStatus result = AsyncStatus.ReaderFailed;
             ERFID.CommunicationClient.Interfaces.RFIDCommandResult res = null;
-            bool clientIsNull = LabelArm.RFID.Interactor.client != null;
+            bool hadClient = LabelArm.RFID.Interactor.client != null;
             // Readiness is captured before the init step overwrites the dictionary entry.
             bool isReady = ReaderReadyDic.ContainsKey(settings.ReaderAddressStr) ? ReaderReadyDic[settings.ReaderAddressStr] : false;
 
@@ -1146,7 +1146,7 @@ namespace LabelArm
                 if (string.IsNullOrWhiteSpace(settings.ReaderAddressStr))
                     throw new Exception("Не указан адрес считывателя.");
 
-                if (!clientIsNull)
+                if (!hadClient)
                 {
                     result = AsyncStatus.ServerFailed;
                     LabelArm.RFID.Interactor.client = new ERFID.CommunicationClient.Client(ERFID.CommunicationClient.Interfaces.ProtocolType.InTime);
@@ -1242,7 +1242,7 @@ namespace LabelArm
             }
             finally
             {
-                if (!clientIsNull)
+                if (!hadClient)
                 {
                     if (LabelArm.RFID.Interactor.client != null)
                     {
@@ -1252,8 +1252,8 @@ namespace LabelArm
                 }
             }
 
-            string result1 = MainWindow.curReaderLicense.IsLicensed ? string.Format("Проверка пройдена успешно.") : string.Format("Считыватель {0}: {1} работает в ДЕМОНСТРАЦИОННОМ режиме.", MainWindow.curReaderLicense.Name, MainWindow.curReaderLicense.Serial);
-            Message.Show(result1, AlarmStatus.Information);
+            string resultText = MainWindow.curReaderLicense.IsLicensed ? string.Format("Проверка пройдена успешно.") : string.Format("Считыватель {0}: {1} работает в ДЕМОНСТРАЦИОННОМ режиме.", MainWindow.curReaderLicense.Name, MainWindow.curReaderLicense.Serial);
+            Message.Show(resultText, AlarmStatus.Information);
 
             // After testing a NordicReader there is a 2-second pause before returning.
             if (MainWindow.config != null && !string.IsNullOrWhiteSpace(MainWindow.config.ReaderModel) && Common.GetReaderType(MainWindow.config.ReaderModel).Equals("NordicReader"))
@@ -2063,14 +2063,14 @@ namespace LabelArm
         {
             Task<List<string>> task = new Task<List<string>>(() =>
             {
-                bool clientIsNull = LabelArm.RFID.Interactor.client != null;
+                bool hadClient = LabelArm.RFID.Interactor.client != null;
 
                 try
                 {
                     if (string.IsNullOrWhiteSpace(settings.ReaderAddressStr))
                         throw new Exception("Не указан адрес считывателя.");
 
-                    if (!clientIsNull)
+                    if (!hadClient)
                         LabelArm.RFID.Interactor.client = new ERFID.CommunicationClient.Client(ERFID.CommunicationClient.Interfaces.ProtocolType.InTime);
 
                     if (!LabelArm.RFID.Interactor.IsServerOnline)
@@ -2100,7 +2100,7 @@ namespace LabelArm
                 }
                 finally
                 {
-                    if (!clientIsNull)
+                    if (!hadClient)
                     {
                         if (LabelArm.RFID.Interactor.client != null)
                         {

@@ -23,9 +23,9 @@ namespace LabelArm.RFID
                 // In local mode the stored flag is returned without contacting the server.
                 if (IsLocal) return isServerOnline;
 
-                // wasNull is true when a client already existed; that client is kept, while a client
-                // created inside this getter is closed and cleared in finally.
-                bool wasNull = client != null;
+                // hadClient is true when a client already existed; that client is kept, while a
+                // client created inside this getter is closed and cleared in finally.
+                bool hadClient = client != null;
                 try
                 {
                     if (client == null)
@@ -39,7 +39,7 @@ namespace LabelArm.RFID
                 }
                 finally
                 {
-                    if (!wasNull && client != null)
+                    if (!hadClient && client != null)
                     {
                         client.Close();
                         client = null;

@@ -134,19 +134,19 @@ namespace LabelArm.Sender
             query.sender_gln = MainWindow.config.GLNReport;
             query.unify_date = DateTime.Now;
             query.unifies = new List<unify_common_signsBy_gtin>();
-            var glnGroup = msgRFIDListToSend.GroupBy(x => x.GTIN);
+            var gtinGroups = msgRFIDListToSend.GroupBy(x => x.GTIN);
 
-            foreach (var item in glnGroup)
+            foreach (var item in gtinGroups)
             {
-                var glnItem = new List<MELMERO.nalog.kiz.unify_common_signsBy_gtinUnion>();
+                var unions = new List<MELMERO.nalog.kiz.unify_common_signsBy_gtinUnion>();
 
                 foreach (var msg in item)
                 {
-                    var onx = new MELMERO.nalog.kiz.unify_common_signsBy_gtinUnion();
+                    var union = new MELMERO.nalog.kiz.unify_common_signsBy_gtinUnion();
 
-                    onx.gs1_sgtin = msg.GS1sgtin;
-                    onx.ItemElementName = MELMERO.nalog.kiz.ItemChoiceType3.Item;
-                    onx.Item = msg.TID;
+                    union.gs1_sgtin = msg.GS1sgtin;
+                    union.ItemElementName = MELMERO.nalog.kiz.ItemChoiceType3.Item;
+                    union.Item = msg.TID;
 
 
                     // Only types 4 and 5 map to 1 and 2; anything else keeps the default 0, which
@@ -159,19 +159,19 @@ namespace LabelArm.Sender
                         {
                             switch (prType)
                             {
-                                case 4: onx.product_type = 1; break;
-                                case 5: onx.product_type = 2; break;
+                                case 4: union.product_type = 1; break;
+                                case 5: union.product_type = 2; break;
                             }
                         }
                         
                     }
 
-                    glnItem.Add(onx);
+                    unions.Add(union);
                 }
 
 
                 //теперь создаем новый объект в список БЫО!!!
-                query.unifies.Add(new MELMERO.nalog.kiz.unify_common_signsBy_gtin() { sign_gtin = item.Key, union = glnItem });
+                query.unifies.Add(new MELMERO.nalog.kiz.unify_common_signsBy_gtin() { sign_gtin = item.Key, union = unions });
             }
 
 
@@ -189,11 +189,11 @@ namespace LabelArm.Sender
 
                 var tempQuery = new MELMERO.nalog.kiz.query(){Item = query};
                 
-                string test = LabelArm.Utils.Serializer.SerializeToString(tempQuery);
+                string text = LabelArm.Utils.Serializer.SerializeToString(tempQuery);
                 // Removes product_type elements with value 0, along with their leading tabs and
                 // line break, so unmapped types do not appear in the report.
-                Regex regex2 = new Regex("[\t]{0,5}<product_type>0</product_type>[\r]{0,1}[\n]{0,1}");
-                test = regex2.Replace(test, string.Empty);
+                Regex regex = new Regex("[\t]{0,5}<product_type>0</product_type>[\r]{0,1}[\n]{0,1}");
+                text = regex.Replace(text, string.Empty);
 
                 if (File.Exists(path))
                 {
@@ -208,7 +208,7 @@ namespace LabelArm.Sender
 
                         if (opUnion == System.Windows.MessageBoxResult.No)
                         {
-                            File.WriteAllText(path, test);
+                            File.WriteAllText(path, text);
                             Message.Show(string.Format("Выгружено меток: {0}.", query.unifies.Sum(x => x.union.Count)));
                         }
                         else if (opUnion == System.Windows.MessageBoxResult.Yes)
@@ -218,9 +218,9 @@ namespace LabelArm.Sender
                             // to the combined report.
                             CombineNalogFile(oldUnifySelfSigns, ref query, out totalCount, out countNew);
                             tempQuery = new MELMERO.nalog.kiz.query() { Item = query};
-                            test = LabelArm.Utils.Serializer.SerializeToString(tempQuery);
-                            test = regex2.Replace(test, string.Empty);
-                            File.WriteAllText(path, test);
+                            text = LabelArm.Utils.Serializer.SerializeToString(tempQuery);
+                            text = regex.Replace(text, string.Empty);
+                            File.WriteAllText(path, text);
                             Message.Show(string.Format("Выгружено меток: {0}.", countNew) + Environment.NewLine + string.Format("Всего меток в файле {0}.", totalCount));
                         }
                         else
@@ -235,7 +235,7 @@ namespace LabelArm.Sender
 
                         if (opRewrite == System.Windows.MessageBoxResult.OK)
                         {
-                            File.WriteAllText(path, test);
+                            File.WriteAllText(path, text);
                             Message.Show(string.Format("Выгружено меток: {0}.", query.unifies.Sum(x => x.union.Count)));
                         }
                         else
@@ -246,7 +246,7 @@ namespace LabelArm.Sender
                 }
                 else
                 {
-                    File.WriteAllText(path, test);
+                    File.WriteAllText(path, text);
                     Message.Show(string.Format("Выгружено меток: {0}.", query.unifies.Sum(x => x.union.Count)));
                 }
 
