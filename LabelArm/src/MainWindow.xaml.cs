@@ -104,7 +104,7 @@ namespace LabelArm
       if (!string.IsNullOrWhiteSpace(config.GS1GLN))
         if (codesGS1ItemRef.ContainsKey(config.GS1GLN))
         {
-          codes.Add(new GS1ItemRef() { Name = "Все товары", Number = "-1" });
+          codes.Add(new GS1ItemRef() { Name = "Все товары", Number = Constants.str_defaultItemRefNum });
           codes.AddRange(codesGS1ItemRef[config.GS1GLN]);
         }
 
@@ -379,7 +379,7 @@ namespace LabelArm
       //string выбранный элемент из combobox, GTIN код загруженный системой
       if (codes == null) return null;
       if (string.IsNullOrWhiteSpace(notifyFieldsGtin.Text)) return null;
-      if (notifyFieldsGtin.Text.Equals("Все товары")) return new GS1ItemRef() { Number = "-1" };
+      if (notifyFieldsGtin.Text.Equals("Все товары")) return new GS1ItemRef() { Number = Constants.str_defaultItemRefNum };
       return Constants.ToGS1ItemRef(notifyFieldsGtin.Text, codes);
     }
 
@@ -655,7 +655,7 @@ namespace LabelArm
       // no GTIN are left out.
       _tags = itemRef == null
           ? null
-          : !itemRef.Number.Equals("-1")
+          : !itemRef.Number.Equals(Constants.str_defaultItemRefNum)
             ? History.historyTags.Values.Where(x => { if (x.GTIN == null) return false; return x.GTIN.Equals(itemRef.Number); }) //Фильтруется по оригинальному gtin
             : History.historyTags.Values;
 
@@ -713,8 +713,6 @@ namespace LabelArm
     private static string gtinFilter = string.Empty;
     private string GetStrGtinFilter()
     {
-      var ct = cmbGTIN.Template;
-      var f = ct.VisualTree;
       // The filter box is inside the ComboBox template, so it is found by name through the
       // template. It returns empty until the template has been applied.
       var tb = cmbGTIN.Template.FindName("tbGtinFilter", cmbGTIN) as TextBox;
@@ -1207,13 +1205,11 @@ namespace LabelArm
       {
         // ProductType "4" is set by the Commisia box and "5" by the Vozvrat box. The history is
         // saved right away so the flag persists.
-        msg.ProductType = "4";
-        msg.ProductType = "4";
+        msg.ProductType = ((int)ProductTypes.Commisia).ToString();
       }
       else if (tag.Equals("Vozvrat"))
       {
-        msg.ProductType = "5";
-        msg.ProductType = "5";
+        msg.ProductType = ((int)ProductTypes.Vozvrat).ToString();
       }
       History.historyTags.AddOrUpdate(msg.TID, msg, (k, v) => msg);
       History.AddHistoryTag();
@@ -1226,7 +1222,6 @@ namespace LabelArm
       MessageTagData msg = c.DataContext as MessageTagData;
       if (msg == null) return;
 
-      msg.ProductType = string.Empty;
       msg.ProductType = string.Empty;
       History.historyTags.AddOrUpdate(msg.TID, msg, (k, v) => msg);
       History.AddHistoryTag();

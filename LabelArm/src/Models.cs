@@ -159,7 +159,7 @@ namespace LabelArm
         /// </summary>
         public override string ToString()
         {
-            return Number == "-1" ? Name : string.Format("{0} ({1})", Name, Number);
+            return Number == Constants.str_defaultItemRefNum ? Name : string.Format("{0} ({1})", Name, Number);
         }
     }
 

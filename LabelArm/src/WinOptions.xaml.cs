@@ -665,7 +665,7 @@ namespace LabelArm
         {
             List<dataObjectRecord> bufList = new List<dataObjectRecord>();          
             int maxInterval = 50;
-            double statusPartNum = ((double)StatusNumLoadData) / (double)GTINList.Length;
+            double statusPartNum = (double)StatusNumLoadData / GTINList.Length;
             int batchIndex = 0;
             bool isLoop = true;
             while (isLoop)
@@ -817,10 +817,7 @@ namespace LabelArm
    
         private string StartReader()
         {
-            string result = string.Empty;            
-
-            result = AllCommands();
-            return result;
+            return AllCommands();
         }     
     
         /// <summary>
@@ -1829,8 +1826,7 @@ namespace LabelArm
                 // cells.
                 for (; currentCount < currentColumnIndex; currentCount++)
                 {
-                    var emptycell = new DocumentFormat.OpenXml.Spreadsheet.Cell() { DataType = null, CellValue = new CellValue(string.Empty) };
-                    yield return emptycell;
+                    yield return new DocumentFormat.OpenXml.Spreadsheet.Cell() { DataType = null, CellValue = new CellValue(string.Empty) };
                 }
 
                 yield return cell;

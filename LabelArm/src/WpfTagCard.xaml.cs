@@ -49,9 +49,8 @@ namespace LabelArm
 
         private void btnSaveReader_Click(object sender, RoutedEventArgs e)
         {
-            if (curObj.Comment.Length > 256)
-                curObj.Comment = curObj.Comment.Substring(0, 256);
-            curObj.KIZ = curObj.KIZ;
+            if (curObj.Comment.Length > Constants.MaxCommentLength)
+                curObj.Comment = curObj.Comment.Substring(0, Constants.MaxCommentLength);
             // An existing history entry keeps its identity and takes only Price, Comment and KIZ.
             // Otherwise curObj itself becomes the entry.
             if (XML.History.historyTags.ContainsKey(curObj.TID))

@@ -136,7 +136,7 @@ namespace LabelArm.RFID
                     ReceiverName = config.ReaderAddress,
                     RfidTagToSeek = tag.RfidTag,
                     TagBank = MemBank.TID,
-                    ByteCount = (byte)12,
+                    ByteCount = 12,
                     AddressRead = 0,
                     ReaderAntenna = "1"
                 };

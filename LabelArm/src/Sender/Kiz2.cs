@@ -129,12 +129,11 @@ namespace LabelArm.Sender
                 return false;
             }
 
-            var msgRFIDListToSend = filteredData;
             var query = new MELMERO.nalog.kiz.unify_common_signs();
             query.sender_gln = MainWindow.config.GLNReport;
             query.unify_date = DateTime.Now;
             query.unifies = new List<unify_common_signsBy_gtin>();
-            var gtinGroups = msgRFIDListToSend.GroupBy(x => x.GTIN);
+            var gtinGroups = filteredData.GroupBy(x => x.GTIN);
 
             foreach (var item in gtinGroups)
             {
@@ -159,8 +158,8 @@ namespace LabelArm.Sender
                         {
                             switch (prType)
                             {
-                                case 4: union.product_type = 1; break;
-                                case 5: union.product_type = 2; break;
+                                case (int)ProductTypes.Commisia: union.product_type = 1; break;
+                                case (int)ProductTypes.Vozvrat: union.product_type = 2; break;
                             }
                         }
                         
@@ -252,7 +251,7 @@ namespace LabelArm.Sender
 
                 // Runs for every path that wrote a file; a cancel returns before reaching this
                 // point.
-                foreach (var msg in msgRFIDListToSend)
+                foreach (var msg in filteredData)
                 {
                     msg.Status = TagStatus.Sent;
 
