@@ -123,10 +123,10 @@ namespace RFIDTools
             List<bool> retval = new List<bool>();
             String hexString = String.Format("{0:x2}", oprParam);
             // The switch below only has uppercase letters, so the hex text is uppercased first.
-            char[] x1 = hexString.ToUpper().ToArray();
-            for (int i = 0; i < x1.Length; i++)
+            char[] hexDigits = hexString.ToUpper().ToArray();
+            for (int i = 0; i < hexDigits.Length; i++)
             {
-                char x = x1[i];
+                char x = hexDigits[i];
                 switch (x)
                 {
                     case '0':
@@ -374,7 +374,7 @@ namespace RFIDTools
             string ProcVal;
             string retVal = "0";
             int Summ = 0;
-            int d1 = 0;
+            int weight = 0;
             int Val = 0;
             char[] digitChars = new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' };
 
@@ -385,19 +385,19 @@ namespace RFIDTools
 
             ProcVal = EANWithoutCheckDigit.Trim();
             // The digits are reversed so that weights can be counted from the rightmost digit.
-            char[] x1 = ProcVal.Select(item => item).Reverse().ToArray();
+            char[] reversedDigits = ProcVal.Select(item => item).Reverse().ToArray();
 
 
-            if (x1.Any(item => !digitChars.Contains(item))) return "";
+            if (reversedDigits.Any(item => !digitChars.Contains(item))) return "";
 
-            for (int i = 1; i <= x1.Length; ++i)
+            for (int i = 1; i <= reversedDigits.Length; ++i)
             {
-                d1 = i % 2 == 0 ? 1 : 3;
+                weight = i % 2 == 0 ? 1 : 3;
 
                 try
                 {
-                    Val = Convert.ToInt16(x1[i - 1].ToString());
-                    Summ = Summ + Val * d1;
+                    Val = Convert.ToInt16(reversedDigits[i - 1].ToString());
+                    Summ = Summ + Val * weight;
                 }
                 catch { }
             }

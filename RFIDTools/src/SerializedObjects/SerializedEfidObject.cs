@@ -311,7 +311,7 @@ namespace RFIDTools.SerializedObjects
             // Получаем последнюю дату синхронизации
             DateTime lastSynchDate = DateTime.Now.AddDays(-1);
             List<Dictionary<String, Object>> tmpQueryResult = new List<Dictionary<string, object>>();
-            List<Dictionary<String, Object>> tmpQueryResult2 = new List<Dictionary<String, Object>>();
+            List<Dictionary<String, Object>> srvDateResult = new List<Dictionary<String, Object>>();
             List<Dictionary<string, object>> changedDocs = null;
             InfoDocument curDoc = null;
             Boolean needGenDoc = false;
@@ -332,7 +332,7 @@ namespace RFIDTools.SerializedObjects
             catch { }
 
             // Считаем текущую дату с сервера
-            CommonTools.execSQL("select convert(varchar, GETDATE(), 126) as [SrvDate]", ref tmpQueryResult2);
+            CommonTools.execSQL("select convert(varchar, GETDATE(), 126) as [SrvDate]", ref srvDateResult);
 
             if (enableXmlDocSynch)
             {
@@ -360,20 +360,20 @@ namespace RFIDTools.SerializedObjects
                 #endregion Определяем список изменившихся документов
                 if (changedDocs != null)
                 {
-                    foreach (Dictionary<string, object> chazngeItem in changedDocs)
+                    foreach (Dictionary<string, object> changeItem in changedDocs)
                     {
                         // Rows with no GUID or no status are skipped. A document that can no
                         // longer be loaded is skipped as well.
-                        if (chazngeItem["DOCUMENT_GUID"] == null) { continue; }
-                        if (chazngeItem["STATUS"] == null) { continue; }
+                        if (changeItem["DOCUMENT_GUID"] == null) { continue; }
+                        if (changeItem["STATUS"] == null) { continue; }
 
                         needGenDoc = false;
                         needGenDocDetail = false;
                         
-                        curDoc = new InfoDocument(chazngeItem["DOCUMENT_GUID"] as String);
+                        curDoc = new InfoDocument(changeItem["DOCUMENT_GUID"] as String);
                         if (!curDoc.isExistedValue) { continue; }
                         // DRAFT and any other status produce no message.
-                        switch (chazngeItem["STATUS"] as String)
+                        switch (changeItem["STATUS"] as String)
                         {
                             case "FILLED":
                                 needGenDoc = true;
@@ -393,7 +393,7 @@ namespace RFIDTools.SerializedObjects
                         // msgDocNew is not reset for each document. If a later status ever set
                         // needGenDocDetail without needGenDoc, the details would be attached to
                         // the previous document's message.
-                        if (needGenDoc) msgDocNew = GenDocStatusInfo(curDoc, chazngeItem["STATUS"] as String, ref result);
+                        if (needGenDoc) msgDocNew = GenDocStatusInfo(curDoc, changeItem["STATUS"] as String, ref result);
                         if (needGenDocDetail) GenDocDetailInfo(curDoc, ref msgDocNew);
                     }
                 }
@@ -409,14 +409,14 @@ namespace RFIDTools.SerializedObjects
 
             // The server date read before the export becomes the new synchronisation date only
             // once the export has been built, so a failed export is repeated next time.
-            if (tmpQueryResult2.Count > 0)
+            if (srvDateResult.Count > 0)
             {
                 try
                 {
                     sqlStr = "exec SET_SYS_SETINGS @paramname = @PARAM, @paramvalue = @DATE";
                     prms = new Dictionary<string, object>();
                     prms.Add("PARAM", SYNCH_DATE_PARAM);
-                    prms.Add("DATE", tmpQueryResult2[0]["SrvDate"]);
+                    prms.Add("DATE", srvDateResult[0]["SrvDate"]);
                     CommonTools.execSQL(sqlStr, prms);
                 }
                 catch { }
