@@ -536,7 +536,7 @@ namespace RFIDTools
                                 {
                                     // A null value is sent as DBNull, because SqlClient leaves out
                                     // a parameter whose value is null.
-                                    cmd1.Parameters.Add(new SqlParameter(item.Key, item.Value == null ? DBNull.Value as object : item.Value));
+                                    cmd1.Parameters.Add(new SqlParameter(item.Key, item.Value == null ? DBNull.Value : item.Value));
                                 }
                             }
                         }
@@ -584,7 +584,7 @@ namespace RFIDTools
                             {
                                 foreach (var item in QueryParams)
                                 {
-                                    cmd1.Parameters.Add(new SqlParameter(item.Key, item.Value == null ? DBNull.Value as object : item.Value));
+                                    cmd1.Parameters.Add(new SqlParameter(item.Key, item.Value == null ? DBNull.Value : item.Value));
                                 }
                             }
                         }
@@ -638,7 +638,7 @@ namespace RFIDTools
                             {
                                 foreach (var item in QueryParams)
                                 {
-                                    cmd1.Parameters.Add(new SqlParameter(item.Key, item.Value == null ? DBNull.Value as object : item.Value));
+                                    cmd1.Parameters.Add(new SqlParameter(item.Key, item.Value == null ? DBNull.Value : item.Value));
                                 }
                             }
                         }
@@ -670,11 +670,10 @@ namespace RFIDTools
 
             try
             {
-                string sqlExp = ProcName;
                 using (SqlConnection conn = new SqlConnection(RFIDEnvironment.DBConnectionString))
                 {
                     conn.Open();
-                    using (SqlCommand cmd1 = new SqlCommand(sqlExp, conn))
+                    using (SqlCommand cmd1 = new SqlCommand(ProcName, conn))
                     {
                         cmd1.CommandType = CommandType.StoredProcedure;
                         try

@@ -208,7 +208,6 @@ namespace RFIDTools.SerializedObjects
 
             List<RFIDTools.DBObjects.InfoRFID> tmpList; //Объекты, задействованные в документе
             List<RFIDTools.DBObjects.InfoRFID> tmpList2; //Объекты, задействованные в документе
-            List<RFIDTools.DBObjects.InfoRFID> tmpList3; //Объекты, задействованные в документе
             string tmpStr;
             XMLTools.Строка tmpDocString; //Очередная строка документа Списания
             XMLTools.ОбъектУчета tmpObjLine; //Очередная строка объектов учета
